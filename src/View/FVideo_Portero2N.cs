@@ -5,6 +5,8 @@ namespace Servicio_Porteros2N.View {
   using PAComun.ConfiguracionRecursosXML;
   using PGNucleo;
   using PGNucleo.Properties;
+  using Servicio_Porteros2N.Eventos;
+  using Servicio_Porteros2N.Model;
   using System;
   using System.Collections.Generic;
   using System.ComponentModel;
@@ -42,10 +44,10 @@ namespace Servicio_Porteros2N.View {
         this.BtnAbrir.Values.Image = PGUtilidades.GenerarBitmapDeImagen(Resources.AbrirPuerta, new Size(30, 30));
         this.BtnColgar.Values.Image = PGUtilidades.GenerarBitmapDeImagen(Resources.ColgarLlamada, new Size(30, 30));
         BtnAbrir.Visible = true;
-        this.Text = this.portero2N.DireccionIP;
+        this.Text = this.portero2N.IPAddress;
 
-        this.LabelNombre.Text = ("Direccion IP: " + this.portero2N.DireccionIP);
-        this.LabelMAC.Text = ("Direccion MAC: " + this.portero2N.DireccionMAC);
+        this.LabelNombre.Text = ("Direccion IP: " + this.portero2N.IPAddress);
+        this.LabelMAC.Text = ("Direccion MAC: " + this.portero2N.MACAddress);
 
         // A 1 ms network cache keeps the intercom video close to live. Options passed to Play
         // apply only to this media.
@@ -69,7 +71,7 @@ namespace Servicio_Porteros2N.View {
         this.vlcControl.EndInit();
         this.Controls.Add(this.vlcControl);
         // Arranca la reproduccion del portero 2N
-        string direccion = "rtsp://" + this.portero2N.DireccionIP + ":554/mpeg4_stream";
+        string direccion = "rtsp://" + this.portero2N.IPAddress + ":554/mpeg4_stream";
         this.vlcControl.Play(new Uri(direccion), options);
       } catch(Exception ex) {
         // Any failure here, such as VLC not being found, leaves the form open without video.
@@ -84,8 +86,8 @@ namespace Servicio_Porteros2N.View {
     public void AbrirPuerta() {
       try {
         Evento2N evento = new Evento2N() {
-          Accion = Evento2N.TipoAccion.AbrirPuerta,
-          IdTerminales = new List<int>() { this.portero2N.IdRecurso }
+          Accion = Evento2N.TipoAccion.Open,
+          IdTerminales = new List<int>() { this.portero2N.TerminalID }
         };
         PGFContenedorCliente.IContenedorCliente.EnviarEventoAlServidor(evento);
       } catch(Exception ex) {
