@@ -169,11 +169,11 @@ namespace Servicio_Porteros2N.Service
             {
                 ServicePointManager.ServerCertificateValidationCallback += new RemoteCertificateValidationCallback(Certificate2NValidationBypass);
             }
-            // Añadimos URL con IP del PC y puerto 9696
+            // Añadimos URL con IP del PC y puerto 9696 (la dirección de sondeo, del appSettings DireccionSondeoIP)
             string ip;
             using (Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, 0))
             {
-                socket.Connect("8.8.8.8", 65530);
+                socket.Connect(System.Configuration.ConfigurationManager.AppSettings["DireccionSondeoIP"] ?? "8.8.8.8", 65530);
                 IPEndPoint endPoint = socket.LocalEndPoint as IPEndPoint;
                 ip = endPoint.Address.ToString();
             }
