@@ -192,9 +192,8 @@ namespace Servicio_Porteros2N.EstadosPortero2N
 				portero2N!.OnModify();
 			}
 
-			// After a caught exception this returns true, so the flow continues as if the check
-			// passed.
-			return error;
+			// After a caught exception this reports failure, as every other state does.
+			return !error;
 		}
 	}
 }

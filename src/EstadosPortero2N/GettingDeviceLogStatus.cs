@@ -19,7 +19,7 @@ namespace Servicio_Porteros2N.EstadosPortero2N
         /// <summary>
         /// Gets the description to be displayed when entering this status.
         /// </summary>
-        public override string InitialStatusDescription => Resource.DownloadingDeviceLog;
+        public override string InitialStatusDescription => string.Format(Resource.DownloadingDeviceLog, portero2N?.Nombre);
         
         /// <summary>
         /// Code for this status' work.
@@ -32,7 +32,7 @@ namespace Servicio_Porteros2N.EstadosPortero2N
             {
                 if (!token.IsCancellationRequested)
                 {
-                    portero2N.LogStatusData(FLogPortero2N.TipoMensaje.Informacion, 157290514u, Resource.DownloadingDeviceLog);
+                    portero2N.LogStatusData(FLogPortero2N.TipoMensaje.Informacion, 157290514u, string.Format(Resource.DownloadingDeviceLog, portero2N.Nombre));
 
                     var result = await this.portero2N.GetDeviceLog(token);
 
@@ -170,7 +170,7 @@ namespace Servicio_Porteros2N.EstadosPortero2N
                         conexionDatos.SubmitChanges();
                     }
 
-                    portero2N.LogStatusData(FLogPortero2N.TipoMensaje.Informacion, 157290514u, Resource.DownloadingDeviceLogOK);
+                    portero2N.LogStatusData(FLogPortero2N.TipoMensaje.Informacion, 157290514u, string.Format(Resource.DownloadingDeviceLogOK, result.Count, portero2N.Nombre));
                     return true;
                 }
 

@@ -96,6 +96,7 @@ namespace Servicio_Porteros2N.Service
                 {
                     portero.Stop();
                     porteros.Remove(portero.TerminalID);
+                    ViewControl_Portero2N.DeleteTerminalByID(portero.TerminalID);
                 }
                 porteros = porteros2;
             }
@@ -343,8 +344,9 @@ namespace Servicio_Porteros2N.Service
                             if (checkUsersAccess) portero.CheckUsersAccess();
                             if (downloadEvents) portero.DownloadDeviceLog();
                         }
-                        minutesLeftCheckUsersAccess = CurrentConfig.ComprobarUsuariosPermitidosPeriodicamente;
-                        minutesLeftDownloadEvents = CurrentConfig.DescargarEventosDispositivoPeriodicamente;
+                        // Cada contador vuelve a empezar solo cuando su tarea se ha ejecutado
+                        if (checkUsersAccess) minutesLeftCheckUsersAccess = CurrentConfig.ComprobarUsuariosPermitidosPeriodicamente;
+                        if (downloadEvents) minutesLeftDownloadEvents = CurrentConfig.DescargarEventosDispositivoPeriodicamente;
                     }
                     if (checkDevices)
                     {
