@@ -34,7 +34,7 @@ namespace Portero2N
         public string IP { get; }
 
         /// <summary>The configuration XML, starting from values that differ from those the service wants.</summary>
-        public XDocument Configuracion { get; private set; } = XDocument.Parse(
+        public XDocument Configuracion { get; set; } = XDocument.Parse(
             "<DeviceDatabase><DoorControl><Door><Switch>1</Switch></Door></DoorControl>" +
             "<Switches><Switch At=\"0\"><SwitchOnDuration>5</SwitchOnDuration></Switch></Switches>" +
             "<Automation><Group At=\"0\"><Source></Source></Group></Automation>" +
@@ -164,7 +164,7 @@ namespace Portero2N
         {
             lock (cerrojo)
             {
-                Peticiones.Add(metodo + " " + ruta);
+                lock (Peticiones) Peticiones.Add(metodo + " " + ruta);
                 string camino = ruta.Split('?')[0];
                 if (rechazarCredenciales && camino != "/api/system/info")
                 {
