@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Net.Http;
 using System.Text;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using System.Xml.Linq;
 using System.Xml.XPath;
@@ -107,12 +108,12 @@ namespace Servicio_Porteros2N.Tests
         }
 
         [Fact]
-        public void J9_Llamada_ElPosteoDeUnTerminalConocidoEnviaEventoLlamada2N()
+        public async Task J9_Llamada_ElPosteoDeUnTerminalConocidoEnviaEventoLlamada2N()
         {
             using (var cliente = new HttpClient())
             {
-                cliente.PostAsync("http://127.0.0.1:9696/", new StringContent("{\"terminalID\":\"99\"}", Encoding.UTF8)).Result.EnsureSuccessStatusCode();
-                cliente.PostAsync("http://127.0.0.1:9696/", new StringContent("{\"terminalID\":\"11\"}", Encoding.UTF8)).Result.EnsureSuccessStatusCode();
+                (await cliente.PostAsync("http://127.0.0.1:9696/", new StringContent("{\"terminalID\":\"99\"}", Encoding.UTF8))).EnsureSuccessStatusCode();
+                (await cliente.PostAsync("http://127.0.0.1:9696/", new StringContent("{\"terminalID\":\"11\"}", Encoding.UTF8))).EnsureSuccessStatusCode();
             }
             Esperar(() => { lock (entorno.Enviados) return entorno.Enviados.OfType<EventoLlamada2N>().Any(); });
             Assert.Equal(new[] { 11 }, entorno.Enviados.OfType<EventoLlamada2N>().Select(e => e.portero));
