@@ -73,12 +73,12 @@ namespace Servicio_Porteros2N.Tests
             File.Delete(fichero);
         }
 
-        public static void Esperar(Func<bool> condicion, int segundos = 20)
+        public static void Esperar(Func<bool> condicion, int segundos = 20, [System.Runtime.CompilerServices.CallerLineNumber] int linea = 0)
         {
             DateTime limite = DateTime.Now.AddSeconds(segundos);
             while (!condicion() && DateTime.Now < limite)
                 Thread.Sleep(100);
-            Assert.True(condicion(), "No se cumplió la condición esperada en " + segundos + " s");
+            Assert.True(condicion(), "No se cumplió en " + segundos + " s la condición de la línea " + linea);
         }
 
         public void Enviar(PGEvento evento) => Servidor.EnviarEvento(null, evento);

@@ -164,19 +164,26 @@ namespace Servicio_Porteros2N.Tests
 
         private static void Renombrar(string nombre) => CargarDatos(d => d.Descendants("REC_Recurso").First(r => r.Element("ID").Value == "11").Element("Nombre").Value = nombre);
 
+        /// <summary>Sends the event and waits until intercom 11, under that name, has initialised again (its last step downloads the log).</summary>
+        private void EnviarYEsperarInicio(PGNucleo.PGEvento evento, string nombre)
+        {
+            int desde = Peticiones("127.0.0.2").Count;
+            entorno.Enviar(evento);
+            Esperar(() => EnUI(() => entorno.Fila(11)?.Cells[1].Value as string) == nombre && Peticiones("127.0.0.2", desde).Any(p => p.StartsWith("GET /api/log/pull"))
+                && entorno.Estado(11) == Resource.EstadoReposo && (entorno.Fila(15) == null || entorno.Estado(15) == Resource.EstadoReposo));
+        }
+
         [Fact]
         public void J7_Lista_ActualizarRecargaUnoYRefrescarQuitaLosQueSalen()
         {
             Renombrar("Portero A");
-            entorno.Enviar(new Evento2N { Accion = Evento2N.TipoAccion.ActualizarLista, IdTerminales = { 11 } });
-            Esperar(() => EnUI(() => entorno.Fila(11)?.Cells[1].Value as string) == "Portero A");
+            EnviarYEsperarInicio(new Evento2N { Accion = Evento2N.TipoAccion.ActualizarLista, IdTerminales = { 11 } }, "Portero A");
             Renombrar("Portero B");
-            entorno.Enviar(new PAEvento_RecursoModificado { IDTipoRecurso = -700, IDRecurso = 11 });
-            Esperar(() => EnUI(() => entorno.Fila(11)?.Cells[1].Value as string) == "Portero B" && entorno.Estado(15) == Resource.EstadoReposo);
+            EnviarYEsperarInicio(new PAEvento_RecursoModificado { IDTipoRecurso = -700, IDRecurso = 11 }, "Portero B");
 
             CargarDatos(d => d.Descendants("REC_Recurso").First(r => r.Element("ID").Value == "15").Remove());
-            entorno.Enviar(new Evento2N { Accion = Evento2N.TipoAccion.Refrescar });
-            Esperar(() => entorno.Fila(15) == null && entorno.Estado(11) == Resource.EstadoReposo && entorno.Estado(14) == Resource.EstadoReposo);
+            EnviarYEsperarInicio(new Evento2N { Accion = Evento2N.TipoAccion.Refrescar }, "Portero 11");
+            Assert.Null(entorno.Fila(15));
         }
     }
 
