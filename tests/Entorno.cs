@@ -44,15 +44,25 @@ namespace Servicio_Porteros2N.Tests
             Esperar(() => Estado(11) == Properties.Resource.EstadoReposo && Estado(14) == Properties.Resource.EstadoReposo);
         }
 
-        /// <summary>One UI thread for the whole run: the windows of every test live there.</summary>
+        /// <summary>One UI thread for the whole run: the windows of every test live there. If it can't make its window
+        /// (no display), the run fails with that error instead of waiting for it.</summary>
         private static Control CrearHiloUI()
         {
             Control control = null;
+            Exception error = null;
             var listo = new ManualResetEventSlim();
-            var hilo = new Thread(() => { control = new Control(); _ = control.Handle; listo.Set(); Application.Run(); }) { IsBackground = true };
+            var hilo = new Thread(() =>
+            {
+                try { control = new Control(); _ = control.Handle; }
+                catch (Exception e) { error = e; }
+                listo.Set();
+                if (error == null) Application.Run();
+            }) { IsBackground = true };
             hilo.SetApartmentState(ApartmentState.STA);
             hilo.Start();
             listo.Wait();
+            if (error != null)
+                throw new InvalidOperationException("El hilo de las ventanas no arranca", error);
             return control;
         }
 

@@ -60,9 +60,9 @@ namespace Servicio_Porteros2N.Tests
             Assert.Equal(new[] { "1_Ana,Ruiz", "2_Luis,Gil" }, usuarios.Keys.OrderBy(n => n));
             Assert.Equal("AA01", (string)usuarios["1_Ana,Ruiz"].SelectToken("access.card[0]"));
             Assert.Equal("BB02", (string)usuarios["2_Luis,Gil"].SelectToken("access.card[0]"));
-            foreach (var perfil in usuarios["2_Luis,Gil"].SelectTokens("access.accessPoints[*].profiles"))
-                Assert.Equal(Enumerable.Range(0, 7).Select(d => "D=" + d + "@00:00-00:01"), ((string)perfil).Split(';').OrderBy(p => p));
-            Assert.Equal(2, usuarios["1_Ana,Ruiz"].SelectTokens("access.accessPoints[*].profiles").Count(p => ((string)p).Split(';').Length == 7));
+            foreach (var (nombre, fin) in new[] { ("1_Ana,Ruiz", "24:00"), ("2_Luis,Gil", "00:01") })
+                Assert.Equal(Enumerable.Repeat(string.Join(";", Enumerable.Range(0, 7).Select(d => "D=" + d + "@00:00-" + fin)), 2),
+                    usuarios[nombre].SelectTokens("access.accessPoints[*].profiles").Select(p => string.Join(";", ((string)p).Split(';').OrderBy(x => x))));
 
             int desde = Peticiones("127.0.0.2").Count;
             entorno.EnviarYEsperar(Evento2N.TipoAccion.CheckUsuariosPermitidos, 11, "127.0.0.2");
@@ -105,6 +105,17 @@ namespace Servicio_Porteros2N.Tests
             int desde = Peticiones("127.0.0.2").Count;
             entorno.Enviar(new Evento2N { Accion = Evento2N.TipoAccion.Open, IdTerminales = { 11 } });
             Esperar(() => Peticiones("127.0.0.2", desde).Contains("GET /api/switch/ctrl?switch=1&action=trigger"));
+
+            // 12 refuses the credentials: the failure goes to its log and the service goes on.
+            FLogPortero2N log = EnUI(() =>
+            {
+                entorno.Ventana.ListaPorteros.CurrentCell = entorno.Fila(12).Cells[1];
+                entorno.Ventana.ListaPorteros.ContextMenuStrip.Items[0].PerformClick();
+                return Application.OpenForms.OfType<FLogPortero2N>().Last();
+            });
+            entorno.Enviar(new Evento2N { Accion = Evento2N.TipoAccion.Open, IdTerminales = { 12 } });
+            Esperar(() => EnUI(() => log.ListaMensajes.Rows.Cast<DataGridViewRow>().Any(r => Equals(r.Cells[3].Value, "Error inesperado"))));
+            EnUI(log.Close);
         }
 
         [Fact]
@@ -184,6 +195,11 @@ namespace Servicio_Porteros2N.Tests
             CargarDatos(d => d.Descendants("REC_Recurso").First(r => r.Element("ID").Value == "15").Remove());
             EnviarYEsperarInicio(new Evento2N { Accion = Evento2N.TipoAccion.Refrescar }, "Portero 11");
             Assert.Null(entorno.Fila(15));
+
+            // A new intercom with no address yet: its reload fails, and the next reload still runs.
+            CargarDatos(d => d.Root.Element("Recursos").Add(XElement.Parse("<REC_Recurso><ID>16</ID><IDTipoRecurso>-700</IDTipoRecurso><Nombre>Portero 16</Nombre></REC_Recurso>")));
+            entorno.Enviar(new Evento2N { Accion = Evento2N.TipoAccion.ActualizarLista, IdTerminales = { 16 } });
+            EnviarYEsperarInicio(new Evento2N { Accion = Evento2N.TipoAccion.ActualizarLista, IdTerminales = { 11 } }, "Portero 11");
         }
     }
 

@@ -77,14 +77,14 @@ namespace Servicio_Porteros2N.EstadosPortero2N
 				if (rtspServer != null)
 				{
 					XElement anonAccess = rtspServer.XPathSelectElement("AnonymousAccess");
-					if (anonAccess?.Value != "1")
+					if (anonAccess != null && anonAccess.Value != "1")
 					{
 						anonAccess.Value = "1";
 						anyChange = true;
 					}
 
 					XElement audio = rtspServer.XPathSelectElement("Audio/Enabled");
-					if (audio?.Value != "1")
+					if (audio != null && audio.Value != "1")
 					{
 						audio.Value = "1";
 						anyChange = true;
@@ -94,35 +94,35 @@ namespace Servicio_Porteros2N.EstadosPortero2N
 					// If the Video element is absent this throws and ends in the
 					// NullReferenceException handler.
 					XElement videoEnabled = video.XPathSelectElement("Enabled");
-					if (videoEnabled?.Value != "1")
+					if (videoEnabled != null && videoEnabled.Value != "1")
 					{
 						videoEnabled.Value = "1";
 						anyChange = true;
 					}
 
 					XElement mpeg4Framerate = video.XPathSelectElement("mpeg4/Framerate");
-					if (mpeg4Framerate?.Value != "1")
+					if (mpeg4Framerate != null && mpeg4Framerate.Value != "1")
 					{
 						mpeg4Framerate.Value = "1";
 						anyChange = true;
 					}
 
 					XElement mpeg4Resolution = video.XPathSelectElement("mpeg4/Resolution");
-					if (mpeg4Resolution?.Value != "3")
+					if (mpeg4Resolution != null && mpeg4Resolution.Value != "3")
 					{
 						mpeg4Resolution.Value = "3";
 						anyChange = true;
 					}
 
 					XElement mpeg4Bitrate = video.XPathSelectElement("mpeg4/Bitrate");
-					if (mpeg4Bitrate?.Value != "4")
+					if (mpeg4Bitrate != null && mpeg4Bitrate.Value != "4")
 					{
 						mpeg4Bitrate.Value = "4";
 						anyChange = true;
 					}
 
 					XElement enabled = rtspServer.XPathSelectElement("Enabled");
-					if (enabled?.Value != "1")
+					if (enabled != null && enabled.Value != "1")
 					{
 						enabled.Value = "1";
 						anyChange = true;

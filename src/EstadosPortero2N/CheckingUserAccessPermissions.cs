@@ -84,12 +84,12 @@ namespace Servicio_Porteros2N.EstadosPortero2N
                                     Console.WriteLine(acceso);
                                     // A missing start minute means midnight and a missing end
                                     // minute means 1440, which is a full day; for example 480 to
-                                    // 1020 gives 08:00-17:00.
+                                    // 1020 gives 08:00-17:00, and 0 to 1440 gives 00:00-24:00.
                                     TimeSpan inicio = TimeSpan.FromMinutes(acceso.MinutoInicio ?? 0);
                                     TimeSpan final = TimeSpan.FromMinutes(acceso.MinutoFin ?? 1440);
                                     // If the date is null, the cast of the null day of week throws
                                     // and the whole run ends in the general error handler.
-                                    access += string.Format("D={0}@{1:hh\\:mm}-{2:hh\\:mm};", (int)acceso.Fecha?.DayOfWeek, inicio, final);
+                                    access += string.Format("D={0}@{1:hh\\:mm}-{2:00}:{3:00};", (int)acceso.Fecha?.DayOfWeek, inicio, (int)final.TotalHours, final.Minutes);
                                 }
 
                                 // Only the separator left after the last entry is removed, giving

@@ -105,18 +105,19 @@ namespace Servicio_Porteros2N.EstadosPortero2N
 		{
 			bool executedOK = false;
 
+			// If currently there are another process executing, cancel it.
+			if (cts != null)
+			{
+				cts.Cancel();
+				cts = null;
+			}
+
 			// Wait to prevent other method result in an mix error.
 			await semaphoreSlim.WaitAsync();
 
 			// For when the application is finishing but the thread are still alive.
 			if (!disposed)
 			{
-                // If currently there are another process executing, cancel it.
-                if (cts != null)
-                {
-                    cts.Cancel();
-                    cts = null;
-                }
                 cts = new CancellationTokenSource();
                 executedOK = await InternalProcessExecution(processType, keepTrying, cts.Token).ConfigureAwait(false);
                 // Cleared so Dispose and later calls do not cancel a finished source.

@@ -150,7 +150,8 @@ namespace Servicio_Porteros2N.Model
 
         public override int GetHashCode()
         {
-            return 471895467 + EqualityComparer<List<User>>.Default.GetHashCode(Users);
+            // The users are hashed by content and in any order, as Equals compares them.
+            return Users.Aggregate(471895467, (hashCode, user) => hashCode + user.GetHashCode());
         }
 
         /// <summary>

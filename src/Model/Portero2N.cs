@@ -44,7 +44,7 @@ namespace Servicio_Porteros2N.Model
 
         /// <summary>
         /// Capacity one: Init, Reset, DownloadDeviceLog, CheckUsersAccess and CheckConnection take
-        /// it, so only one device process runs at a time per unit.
+        /// it, so only one device process runs at a time per unit; Stop takes it to free the client.
         /// </summary>
         private readonly SemaphoreSlim semaphoreSlim = new SemaphoreSlim(1, 1);
 
@@ -131,7 +131,7 @@ namespace Servicio_Porteros2N.Model
                 }
                 catch (TaskCanceledException)
                 {
-                    servicio_Porteros2N.LogData(FLogPortero2N.TipoMensaje.Error, 52700450, 0, null, "Cancelado inicio de portero 2N");
+                    LogStatusData(FLogPortero2N.TipoMensaje.Error, 52700450, "Cancelado inicio de portero 2N");
                 }
                 catch (Exception ex)
                 {
@@ -148,22 +148,25 @@ namespace Servicio_Porteros2N.Model
         }
 
         /// <summary>
-        /// After Stop, controlFlujo and httpClient are null, so the process methods return without
-        /// doing anything and the device calls throw HttpRequestException.
+        /// Cancels the running process and frees the client once that process has ended; from then
+        /// on controlFlujo and httpClient are null, so the process methods return without doing
+        /// anything and the device calls throw HttpRequestException.
         /// </summary>
-        public void Stop()
+        public async void Stop()
         {
             controlFlujo.Dispose();
+            await semaphoreSlim.WaitAsync().ConfigureAwait(false);
             controlFlujo = null;
             httpClientHandler.Dispose();
             httpClient.Dispose();
             httpClient = null;
+            semaphoreSlim.Release();
         }
 
-        public Task<PingReply> EnviarPing()
+        public async Task<PingReply> EnviarPing()
         {
-            Ping pingSender = new Ping();
-            return pingSender.SendPingAsync(IPAddress, MaxMiliSegundosRespuestaPING);
+            using (Ping pingSender = new Ping())
+                return await pingSender.SendPingAsync(IPAddress, MaxMiliSegundosRespuestaPING).ConfigureAwait(false);
         }
 
         public void OnModify()
@@ -183,9 +186,9 @@ namespace Servicio_Porteros2N.Model
                     if(!await controlFlujo.ExecuteProcess(Portero2NProcessType.Reset, false).ConfigureAwait(false))
                         await Task.Delay(30000).ConfigureAwait(false);
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
-
+                    LogException(ex, 86197079);
                 }
                 finally
                 {
@@ -209,9 +212,9 @@ namespace Servicio_Porteros2N.Model
                     // Returns the unit to Idle whether the log download succeeded or not.
                     await controlFlujo.ExecuteProcess(Portero2NProcessType.Idle, false).ConfigureAwait(false);
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
-
+                    LogException(ex, 86197080);
                 }
                 finally
                 {
@@ -233,9 +236,9 @@ namespace Servicio_Porteros2N.Model
                     // Returns the unit to Idle whether the permission check succeeded or not.
                     await controlFlujo.ExecuteProcess(Portero2NProcessType.Idle, false).ConfigureAwait(false);
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
-
+                    LogException(ex, 86197081);
                 }
                 finally
                 {
@@ -255,9 +258,9 @@ namespace Servicio_Porteros2N.Model
                     await semaphoreSlim.WaitAsync().ConfigureAwait(false);
                     await controlFlujo.ExecuteProcess(Portero2NProcessType.SimpleInit, false).ConfigureAwait(false);
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
-
+                    LogException(ex, 86197082);
                 }
                 finally
                 {
@@ -459,23 +462,31 @@ namespace Servicio_Porteros2N.Model
         }
 
         /// <summary>
-        /// async void: exceptions thrown after the first await cannot be caught by the caller.
+        /// async void: callers cannot await or observe failures, so every exception is caught and
+        /// logged here.
         /// </summary>
         internal async void SendOpenDoor()
         {
-            if (httpClient != null)
+            try
             {
-                var response = await httpClient.GetAsync("/api/switch/ctrl?switch=1&action=trigger").ConfigureAwait(false);
-                response.EnsureSuccessStatusCode();
-                string result = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-                // The reply is checked only for the text "true" anywhere in it, not parsed as
-                // JSON.
-                if (!result.Contains("true"))
+                if (httpClient != null)
+                {
+                    var response = await httpClient.GetAsync("/api/switch/ctrl?switch=1&action=trigger").ConfigureAwait(false);
+                    response.EnsureSuccessStatusCode();
+                    string result = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+                    // The reply is checked only for the text "true" anywhere in it, not parsed as
+                    // JSON.
+                    if (!result.Contains("true"))
+                        throw new HttpRequestException();
+                }
+                else
+                {
                     throw new HttpRequestException();
+                }
             }
-            else
+            catch (Exception ex)
             {
-                throw new HttpRequestException();
+                LogException(ex, 86197078);
             }
         }
 

@@ -43,7 +43,8 @@ namespace Servicio_Porteros2N.Model
 
         public override int GetHashCode()
         {
-            return 1049835351 + EqualityComparer<List<string>>.Default.GetHashCode(Card);
+            // The cards are hashed by content, in order, as Equals compares them.
+            return Card.Aggregate(1049835351, (hashCode, card) => hashCode * -1521134295 + EqualityComparer<string>.Default.GetHashCode(card));
         }
 
         public static bool operator ==(Access left, Access right)

@@ -76,74 +76,92 @@ namespace Servicio_Porteros2N.Service
         public void UpdateTerminalList()
         {
             semaphore.Wait();
-            using (BDDataContext db = new BDDataContext())
+            try
             {
-                Dictionary<int, Portero2N> porteros2 = new Dictionary<int, Portero2N>();
-                foreach (REC_Recurso rec in db.REC_Recursos.Where(x => x.IDTipoRecurso == -700))
+                using (BDDataContext db = new BDDataContext())
                 {
-                    Portero2N portero = new Portero2N(rec, this);
-                    ViewControl_Portero2N.SetOrUpdateTerminal(portero);
-                    if (porteros.TryGetValue(portero.TerminalID, out Portero2N portero2NOld))
+                    Dictionary<int, Portero2N> porteros2 = new Dictionary<int, Portero2N>();
+                    foreach (REC_Recurso rec in db.REC_Recursos.Where(x => x.IDTipoRecurso == -700))
                     {
-                        portero2NOld.Stop();
-                        porteros.Remove(portero.TerminalID);
+                        Portero2N portero = new Portero2N(rec, this);
+                        ViewControl_Portero2N.SetOrUpdateTerminal(portero);
+                        if (porteros.TryGetValue(portero.TerminalID, out Portero2N portero2NOld))
+                        {
+                            portero2NOld.Stop();
+                            porteros.Remove(portero.TerminalID);
+                        }
+                        porteros2.Add(portero.TerminalID, portero);
+                        portero.Init(CurrentConfig.ComprobarUsuariosPermitidosAlInicio, CurrentConfig.DescargarEventosDispositivoAlInicio);
                     }
-                    porteros2.Add(portero.TerminalID, portero);
-                    portero.Init(CurrentConfig.ComprobarUsuariosPermitidosAlInicio, CurrentConfig.DescargarEventosDispositivoAlInicio);
+                    // Stop porteros quitados de la BD
+                    foreach (Portero2N portero in porteros.Values.ToList())
+                    {
+                        portero.Stop();
+                        porteros.Remove(portero.TerminalID);
+                        ViewControl_Portero2N.DeleteTerminalByID(portero.TerminalID);
+                    }
+                    porteros = porteros2;
                 }
-                // Stop porteros quitados de la BD
-                foreach (Portero2N portero in porteros.Values.ToList())
-                {
-                    portero.Stop();
-                    porteros.Remove(portero.TerminalID);
-                    ViewControl_Portero2N.DeleteTerminalByID(portero.TerminalID);
-                }
-                porteros = porteros2;
             }
-            semaphore.Release();
+            finally
+            {
+                semaphore.Release();
+            }
         }
 
         public void UpdateTerminalFromDB(int recursoID)
         {
             semaphore.Wait();
-            ViewControl_Portero2N.DeleteTerminalByID(recursoID);
-            if (porteros.TryGetValue(recursoID, out Portero2N portero))
+            try
             {
-                portero.Stop();
-                porteros.Remove(recursoID);
-            }
-            using (BDDataContext db = new BDDataContext())
-            {
-                REC_Recurso recurso = db.REC_Recursos.Where(x => x.IDTipoRecurso == -700 && x.ID == recursoID).FirstOrDefault();
-                if (recurso != null)
+                ViewControl_Portero2N.DeleteTerminalByID(recursoID);
+                if (porteros.TryGetValue(recursoID, out Portero2N portero))
                 {
-                    Portero2N portero2N = new Portero2N(recurso, this);
-                    SetOrUpdateTerminal(portero2N);
-                    porteros.Add(portero2N.TerminalID, portero2N);
-                    portero2N.Init(CurrentConfig.ComprobarUsuariosPermitidosAlInicio, CurrentConfig.DescargarEventosDispositivoAlInicio);
+                    portero.Stop();
+                    porteros.Remove(recursoID);
+                }
+                using (BDDataContext db = new BDDataContext())
+                {
+                    REC_Recurso recurso = db.REC_Recursos.Where(x => x.IDTipoRecurso == -700 && x.ID == recursoID).FirstOrDefault();
+                    if (recurso != null)
+                    {
+                        Portero2N portero2N = new Portero2N(recurso, this);
+                        SetOrUpdateTerminal(portero2N);
+                        porteros.Add(portero2N.TerminalID, portero2N);
+                        portero2N.Init(CurrentConfig.ComprobarUsuariosPermitidosAlInicio, CurrentConfig.DescargarEventosDispositivoAlInicio);
+                    }
                 }
             }
-            semaphore.Release();
+            finally
+            {
+                semaphore.Release();
+            }
         }
 
         public void CheckForNewDevices()
         {
             semaphore.Wait();
-            using (BDDataContext db = new BDDataContext())
+            try
             {
-                foreach (REC_Recurso rec in db.REC_Recursos.Where(x => x.IDTipoRecurso == -700 && x.IDZona != null))
+                using (BDDataContext db = new BDDataContext())
                 {
-                    if (!porteros.TryGetValue(rec.ID, out Portero2N portero))
+                    foreach (REC_Recurso rec in db.REC_Recursos.Where(x => x.IDTipoRecurso == -700 && x.IDZona != null))
                     {
-                        portero = new Portero2N(rec, this);
-                        SetOrUpdateTerminal(portero);
-                        porteros.Add(portero.TerminalID, portero);
-                        portero.Init(CurrentConfig.ComprobarUsuariosPermitidosAlInicio, CurrentConfig.DescargarEventosDispositivoAlInicio);
-                    }
+                        if (!porteros.TryGetValue(rec.ID, out Portero2N portero))
+                        {
+                            portero = new Portero2N(rec, this);
+                            SetOrUpdateTerminal(portero);
+                            porteros.Add(portero.TerminalID, portero);
+                            portero.Init(CurrentConfig.ComprobarUsuariosPermitidosAlInicio, CurrentConfig.DescargarEventosDispositivoAlInicio);
+                        }
 
+                    }
                 }
             }
-            semaphore.Release();
+            finally
+            {
+                semaphore.Release();
+            }
         }
 
         public void SetOrUpdateTerminal(Portero2N portero2N)

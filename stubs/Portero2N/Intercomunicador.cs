@@ -98,13 +98,12 @@ namespace Portero2N
             Imprimir("log: " + e.ToString(Newtonsoft.Json.Formatting.None));
         }
 
-        /// <summary>Whether the user's profile (entries D=day@hh:mm-hh:mm; an end not after the start is midnight) allows that moment.</summary>
+        /// <summary>Whether the user's profile (entries D=day@hh:mm-hh:mm, the end up to 24:00) allows that moment.</summary>
         private static bool Permitido(JObject usuario, DateTime momento)
         {
-            foreach (Match m in Regex.Matches((string)usuario.SelectToken("access.accessPoints[0].profiles") ?? "", @"D=(\d)@(\d\d:\d\d)-(\d\d:\d\d)"))
+            foreach (Match m in Regex.Matches((string)usuario.SelectToken("access.accessPoints[0].profiles") ?? "", @"D=(\d)@(\d\d):(\d\d)-(\d\d):(\d\d)"))
             {
-                TimeSpan inicio = TimeSpan.Parse(m.Groups[2].Value), fin = TimeSpan.Parse(m.Groups[3].Value);
-                if (fin <= inicio) fin = TimeSpan.FromDays(1);
+                TimeSpan inicio = new TimeSpan(int.Parse(m.Groups[2].Value), int.Parse(m.Groups[3].Value), 0), fin = new TimeSpan(int.Parse(m.Groups[4].Value), int.Parse(m.Groups[5].Value), 0);
                 if (int.Parse(m.Groups[1].Value) == (int)momento.DayOfWeek && momento.TimeOfDay >= inicio && momento.TimeOfDay < fin)
                     return true;
             }
@@ -120,23 +119,22 @@ namespace Portero2N
                 {
                     await ssl.AuthenticateAsServerAsync(certificado, false, SslProtocols.Tls12, false).ConfigureAwait(false);
                     string linea;
-                    while ((linea = LeerLinea(ssl)) != null && linea.Length > 0)
+                    while ((linea = await LeerLinea(ssl).ConfigureAwait(false)) != null && linea.Length > 0)
                     {
                         var cabeceras = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                         string cabecera;
-                        while (!string.IsNullOrEmpty(cabecera = LeerLinea(ssl)))
+                        while (!string.IsNullOrEmpty(cabecera = await LeerLinea(ssl).ConfigureAwait(false)))
                             cabeceras[cabecera.Substring(0, cabecera.IndexOf(':'))] = cabecera.Substring(cabecera.IndexOf(':') + 1).Trim();
                         if (cabeceras.TryGetValue("Expect", out string expect) && expect == "100-continue")
-                            Escribir(ssl, "HTTP/1.1 100 Continue\r\n\r\n");
+                            await Escribir(ssl, "HTTP/1.1 100 Continue\r\n\r\n").ConfigureAwait(false);
                         byte[] cuerpo = new byte[cabeceras.TryGetValue("Content-Length", out string longitud) ? int.Parse(longitud) : 0];
                         for (int leidos = 0; leidos < cuerpo.Length;)
-                            leidos += ssl.Read(cuerpo, leidos, cuerpo.Length - leidos);
+                            leidos += await ssl.ReadAsync(cuerpo, leidos, cuerpo.Length - leidos).ConfigureAwait(false);
                         string[] partes = linea.Split(' ');
                         var (codigo, tipo, respuesta) = Responder(partes[0], partes[1], cabeceras.TryGetValue("Content-Type", out string ct) ? ct : "", Encoding.UTF8.GetString(cuerpo));
                         byte[] datos = Encoding.UTF8.GetBytes(respuesta);
-                        Escribir(ssl, $"HTTP/1.1 {codigo} {(codigo == 200 ? "OK" : codigo == 401 ? "Unauthorized" : "Not Found")}\r\nContent-Type: {tipo}\r\nContent-Length: {datos.Length}\r\n\r\n");
-                        ssl.Write(datos);
-                        ssl.Flush();
+                        await Escribir(ssl, $"HTTP/1.1 {codigo} {(codigo == 200 ? "OK" : codigo == 401 ? "Unauthorized" : "Not Found")}\r\nContent-Type: {tipo}\r\nContent-Length: {datos.Length}\r\n\r\n").ConfigureAwait(false);
+                        await ssl.WriteAsync(datos, 0, datos.Length).ConfigureAwait(false);
                     }
                 }
             }
@@ -145,19 +143,24 @@ namespace Portero2N
             }
         }
 
-        private static void Escribir(Stream stream, string texto)
+        private static Task Escribir(Stream stream, string texto)
         {
             byte[] datos = Encoding.ASCII.GetBytes(texto);
-            stream.Write(datos, 0, datos.Length);
+            return stream.WriteAsync(datos, 0, datos.Length);
         }
 
-        private static string LeerLinea(Stream stream)
+        /// <summary>
+        /// Reads a line with asynchronous reads: under Mono a blocking SslStream read holds two thread-pool threads,
+        /// and with a few connections kept alive the pool runs out for the service's own work.
+        /// </summary>
+        private static async Task<string> LeerLinea(Stream stream)
         {
             var linea = new StringBuilder();
-            int b;
-            while ((b = stream.ReadByte()) != -1 && b != '\n')
-                if (b != '\r') linea.Append((char)b);
-            return b == -1 && linea.Length == 0 ? null : linea.ToString();
+            var b = new byte[1];
+            int leidos;
+            while ((leidos = await stream.ReadAsync(b, 0, 1).ConfigureAwait(false)) == 1 && b[0] != '\n')
+                if (b[0] != '\r') linea.Append((char)b[0]);
+            return leidos == 0 && linea.Length == 0 ? null : linea.ToString();
         }
 
         private (int, string, string) Responder(string metodo, string ruta, string tipoContenido, string cuerpo)
