@@ -25,9 +25,14 @@ namespace Servicio_Porteros2N.Tests
         public void J11_LogEnFichero_UnaLineaPorMensaje()
         {
             string fichero = Path.GetTempFileName();
-            var log = new FLogPortero2N(null, true, null, fichero);
-            log.AddMessage(FLogPortero2N.TipoMensaje.Error, "127.0.0.2", 255, "fallo");
-            log.AddMessage(FLogPortero2N.TipoMensaje.Informacion, "127.0.0.3", 0x1A2B, "hola");
+            // On the UI thread: under Mono the first control made sets the thread that every await on a window's
+            // thread resumes on, and a test thread never runs those.
+            EnUI(() =>
+            {
+                var log = new FLogPortero2N(null, true, null, fichero);
+                log.AddMessage(FLogPortero2N.TipoMensaje.Error, "127.0.0.2", 255, "fallo");
+                log.AddMessage(FLogPortero2N.TipoMensaje.Informacion, "127.0.0.3", 0x1A2B, "hola");
+            });
             string[] lineas = File.ReadAllLines(fichero);
             File.Delete(fichero);
             Assert.Equal(2, lineas.Length);
