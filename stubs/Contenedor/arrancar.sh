@@ -16,5 +16,5 @@ done
 if [ -n "${DISPLAY:-}" ]; then
   mono stubs/Contenedor/bin/Debug/net48/Contenedor.exe
 else
-  xvfb-run -a mono stubs/Contenedor/bin/Debug/net48/Contenedor.exe
+  xvfb-run -a -s -noreset mono stubs/Contenedor/bin/Debug/net48/Contenedor.exe
 fi
