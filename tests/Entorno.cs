@@ -105,6 +105,14 @@ namespace Servicio_Porteros2N.Tests
 
         public DataGridViewRow Fila(int terminalID) => EnUI(() => Ventana.ListaPorteros.Rows.Cast<DataGridViewRow>().FirstOrDefault(r => Equals(r.Cells[0].Value, terminalID)));
 
+        /// <summary>Opens a window from the context menu of an intercom's row (0: log, 2: video) and returns it.</summary>
+        public T AbrirDesdeMenu<T>(int terminalID, int opcion) where T : Form => EnUI(() =>
+        {
+            Ventana.ListaPorteros.CurrentCell = Fila(terminalID).Cells[1];
+            Ventana.ListaPorteros.ContextMenuStrip.Items[opcion].PerformClick();
+            return Application.OpenForms.OfType<T>().Last();
+        });
+
         public string Estado(int terminalID) => EnUI(() => Fila(terminalID)?.Cells[4].Value as string);
 
         /// <summary>The requests an intercom received from the index given on.</summary>

@@ -107,12 +107,7 @@ namespace Servicio_Porteros2N.Tests
             Esperar(() => Peticiones("127.0.0.2", desde).Contains("GET /api/switch/ctrl?switch=1&action=trigger"));
 
             // 12 refuses the credentials: the failure goes to its log and the service goes on.
-            FLogPortero2N log = EnUI(() =>
-            {
-                entorno.Ventana.ListaPorteros.CurrentCell = entorno.Fila(12).Cells[1];
-                entorno.Ventana.ListaPorteros.ContextMenuStrip.Items[0].PerformClick();
-                return Application.OpenForms.OfType<FLogPortero2N>().Last();
-            });
+            FLogPortero2N log = entorno.AbrirDesdeMenu<FLogPortero2N>(12, 0);
             entorno.Enviar(new Evento2N { Accion = Evento2N.TipoAccion.Open, IdTerminales = { 12 } });
             Esperar(() => EnUI(() => log.ListaMensajes.Rows.Cast<DataGridViewRow>().Any(r => Equals(r.Cells[3].Value, "Error inesperado"))));
             EnUI(log.Close);
@@ -135,12 +130,7 @@ namespace Servicio_Porteros2N.Tests
         {
             DataGridViewRow fila = entorno.Fila(11);
             Assert.Equal(new object[] { 11, "Portero 11", "127.0.0.2", "7C:1E:B3:00:00:11", Resource.EstadoReposo }, EnUI(() => fila.Cells.Cast<DataGridViewCell>().Take(5).Select(c => c.Value).ToArray()));
-            FLogPortero2N log = EnUI(() =>
-            {
-                entorno.Ventana.ListaPorteros.CurrentCell = fila.Cells[1];
-                entorno.Ventana.ListaPorteros.ContextMenuStrip.Items[0].PerformClick();
-                return Application.OpenForms.OfType<FLogPortero2N>().Last();
-            });
+            FLogPortero2N log = entorno.AbrirDesdeMenu<FLogPortero2N>(11, 0);
             entorno.Servicio.LogData(FLogPortero2N.TipoMensaje.Informacion, 1, 13, "127.0.0.9", "de otro portero");
             entorno.Servicio.LogData(FLogPortero2N.TipoMensaje.Informacion, 2, 11, "127.0.0.2", "de este portero");
             Assert.Equal(new object[] { "de este portero" }, EnUI(() => log.ListaMensajes.Rows.Cast<DataGridViewRow>().Select(r => r.Cells[3].Value).ToArray()));
@@ -150,12 +140,7 @@ namespace Servicio_Porteros2N.Tests
         [Fact]
         public void J12_Video_MuestraElPorteroReproduceSuStreamYAbre()
         {
-            Form video = EnUI(() =>
-            {
-                entorno.Ventana.ListaPorteros.CurrentCell = entorno.Fila(11).Cells[1];
-                entorno.Ventana.ListaPorteros.ContextMenuStrip.Items[2].PerformClick();
-                return Application.OpenForms.OfType<FVideo_Portero2N>().Last();
-            });
+            Form video = entorno.AbrirDesdeMenu<FVideo_Portero2N>(11, 2);
             Assert.Equal(new[] { "Direccion IP: 127.0.0.2", "Direccion MAC: 7C:1E:B3:00:00:11" }, EnUI(() => new[] { "LabelNombre", "LabelIP" }.Select(n => video.Controls.Find(n, true)[0].Text).ToArray()));
             Assert.Equal("rtsp://127.0.0.2:554/mpeg4_stream", EnUI(() => video.Controls.OfType<VlcControl>().Single().Text));
 
