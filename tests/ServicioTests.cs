@@ -28,7 +28,7 @@ namespace Servicio_Porteros2N.Tests
         public ServicioTests(Entorno entorno) { this.entorno = entorno; }
 
         [Fact]
-        public void J1_Arranque_ListaLosPorterosYLosLlevaAReposoOAlError()
+        public void Arranque_ListaLosPorterosYLosLlevaAReposoOAlError()
         {
             Assert.Equal(new object[] { 11, 12, 13, 14, 15 }, EnUI(() => entorno.Ventana.ListaPorteros.Rows.Cast<DataGridViewRow>().Select(r => r.Cells[0].Value).ToArray()));
             Esperar(() => entorno.Estado(11) == Resource.EstadoReposo);
@@ -37,7 +37,7 @@ namespace Servicio_Porteros2N.Tests
         }
 
         [Fact]
-        public void J2_Configuracion_SeSubeUnaVezConLosValoresDelServicio()
+        public void Configuracion_SeSubeUnaVezConLosValoresDelServicio()
         {
             XDocument cfg = Portero("127.0.0.2").Configuracion;
             string Valor(string xpath) => cfg.XPathSelectElement("DeviceDatabase/" + xpath).Value;
@@ -54,7 +54,7 @@ namespace Servicio_Porteros2N.Tests
         }
 
         [Fact]
-        public void J3_Usuarios_ConTarjetaYPerfilSemanalSeEnvianSoloSiCambian()
+        public void Usuarios_ConTarjetaYPerfilSemanalSeEnvianSoloSiCambian()
         {
             var usuarios = Portero("127.0.0.2").Usuarios.ToDictionary(u => (string)u["name"]);
             Assert.Equal(new[] { "1_Ana,Ruiz", "2_Luis,Gil" }, usuarios.Keys.OrderBy(n => n));
@@ -70,7 +70,7 @@ namespace Servicio_Porteros2N.Tests
         }
 
         [Fact]
-        public void J4_Eventos_TarjetasPresentadasSonAccesosYLocalizaciones()
+        public void Eventos_TarjetasPresentadasSonAccesosYLocalizaciones()
         {
             Portero("127.0.0.2").PresentarTarjeta("AA01");
             Portero("127.0.0.2").PresentarTarjeta("BB02");
@@ -90,7 +90,7 @@ namespace Servicio_Porteros2N.Tests
         }
 
         [Fact]
-        public void J5_Reset_ReiniciaElPorteroYLoVuelveAIniciar()
+        public void Reset_ReiniciaElPorteroYLoVuelveAIniciar()
         {
             int desde = Peticiones("127.0.0.5").Count;
             entorno.Enviar(new Evento2N { Accion = Evento2N.TipoAccion.Reset, IdTerminales = { 14 } });
@@ -100,7 +100,7 @@ namespace Servicio_Porteros2N.Tests
         }
 
         [Fact]
-        public void J6_Abrir_DisparaElInterruptor1()
+        public void Abrir_DisparaElInterruptor1()
         {
             int desde = Peticiones("127.0.0.2").Count;
             entorno.Enviar(new Evento2N { Accion = Evento2N.TipoAccion.Open, IdTerminales = { 11 } });
@@ -114,7 +114,7 @@ namespace Servicio_Porteros2N.Tests
         }
 
         [Fact]
-        public async Task J9_Llamada_ElPosteoDeUnTerminalConocidoEnviaEventoLlamada2N()
+        public async Task Llamada_ElPosteoDeUnTerminalConocidoEnviaEventoLlamada2N()
         {
             using (var cliente = new HttpClient())
             {
@@ -126,7 +126,7 @@ namespace Servicio_Porteros2N.Tests
         }
 
         [Fact]
-        public void J10_Ventana_FilasYLogPorDireccion()
+        public void Ventana_FilasYLogPorDireccion()
         {
             DataGridViewRow fila = entorno.Fila(11);
             Assert.Equal(new object[] { 11, "Portero 11", "127.0.0.2", "7C:1E:B3:00:00:11", Resource.EstadoReposo }, EnUI(() => fila.Cells.Cast<DataGridViewCell>().Take(5).Select(c => c.Value).ToArray()));
@@ -138,7 +138,7 @@ namespace Servicio_Porteros2N.Tests
         }
 
         [Fact]
-        public void J12_Video_MuestraElPorteroReproduceSuStreamYAbre()
+        public void Video_MuestraElPorteroReproduceSuStreamYAbre()
         {
             Form video = entorno.AbrirDesdeMenu<FVideo_Portero2N>(11, 2);
             Assert.Equal(new[] { "Direccion IP: 127.0.0.2", "Direccion MAC: 7C:1E:B3:00:00:11" }, EnUI(() => new[] { "LabelNombre", "LabelIP" }.Select(n => video.Controls.Find(n, true)[0].Text).ToArray()));
@@ -170,7 +170,7 @@ namespace Servicio_Porteros2N.Tests
         }
 
         [Fact]
-        public void J7_Lista_ActualizarRecargaUnoYRefrescarQuitaLosQueSalen()
+        public void Lista_ActualizarRecargaUnoYRefrescarQuitaLosQueSalen()
         {
             Renombrar("Portero A");
             EnviarYEsperarInicio(new Evento2N { Accion = Evento2N.TipoAccion.ActualizarLista, IdTerminales = { 11 } }, "Portero A");
@@ -202,7 +202,7 @@ namespace Servicio_Porteros2N.Tests
         public TimerTests(EntornoTimer entorno) { this.entorno = entorno; }
 
         [Fact]
-        public void J8_Timer_CadaTareaEnSuPeriodo()
+        public void Timer_CadaTareaEnSuPeriodo()
         {
             int desde = Peticiones("127.0.0.2").Count;
             entorno.Enviar(new PGEvento_Timer1m());

@@ -14,7 +14,7 @@ namespace Servicio_Porteros2N.Tests
     public class VentanasTests
     {
         [Fact]
-        public void J13_Licencia_ElContenedorNoIniciaElServicio()
+        public void Licencia_ElContenedorNoIniciaElServicio()
         {
             var servicio = new Service.Servicio_Porteros2N();
             Assert.False(servicio.Iniciar(new PGServidor(), new Cfg_Servicio_Porteros2N()));
@@ -22,7 +22,7 @@ namespace Servicio_Porteros2N.Tests
         }
 
         [Fact]
-        public void J11_LogEnFichero_UnaLineaPorMensaje()
+        public void LogEnFichero_UnaLineaPorMensaje()
         {
             string fichero = Path.GetTempFileName();
             // On the UI thread: under Mono the first control made sets the thread that every await on a window's
@@ -41,7 +41,7 @@ namespace Servicio_Porteros2N.Tests
         }
 
         [Fact]
-        public void J11_LogEnRejilla_GuardaLosUltimosYColoreaLosErrores()
+        public void LogEnRejilla_GuardaLosUltimosYColoreaLosErrores()
         {
             var filas = EnUI(() =>
             {
