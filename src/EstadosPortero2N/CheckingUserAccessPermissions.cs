@@ -53,13 +53,11 @@ namespace Servicio_Porteros2N.EstadosPortero2N
                             recurso.IDTipoRecurso == -2 ||
                             recurso.IDTipoRecurso == -78);
 
+                        // Permissions are read for the whole current week, not from today onwards.
                         DateTime weekStart = System.DateTime.Today.FirstDayOfWeek();
-                        // Despite its name, this holds the start of the week, so permissions are
-                        // read for the whole current week rather than from today onwards.
-                        DateTime today = weekStart;
-                        DateTime weekEnd = today.LastDayOfWeek();
+                        DateTime weekEnd = weekStart.LastDayOfWeek();
 
-                        var persona_accesos = conexiondatos.ACC_LeerPermisosLector(portero2N.TerminalID, today, weekEnd).ToLookup(o => o.IDPersona);
+                        var persona_accesos = conexiondatos.ACC_LeerPermisosLector(portero2N.TerminalID, weekStart, weekEnd).ToLookup(o => o.IDPersona);
 
                         foreach (var persona_acceso in persona_accesos)
                         {
@@ -70,12 +68,12 @@ namespace Servicio_Porteros2N.EstadosPortero2N
                                 into persona_recursos from pc in persona_recursos.DefaultIfEmpty()
                                 select new { ID = datos_persona.ID, Nombre = datos_persona.Nombre, Apellidos = datos_persona.Apellidos, tarjeta = pc.LeerConfiguracion() };
 
-                            var mPC = configuracionResource.FirstOrDefault();
-                            if (mPC != null)
+                            var persona = configuracionResource.FirstOrDefault();
+                            if (persona != null)
                             {
                                 string access = "";
                                 User user = new User();
-                                user.Name = mPC.ID + "_" + mPC.Nombre + "," + mPC.Apellidos;
+                                user.Name = persona.ID + "_" + persona.Nombre + "," + persona.Apellidos;
                                 user.Owner = "QUALETO";
                                 user.Access = new Access();
 
@@ -104,9 +102,9 @@ namespace Servicio_Porteros2N.EstadosPortero2N
                                 // A person with no card resource, or whose configuration is
                                 // neither an RFID nor a MiFare device, is still sent to the unit
                                 // but with no card.
-                                if (mPC.tarjeta is PAComun.ConfiguracionRecursosXML.Dispositivo_RFID RFID)
+                                if (persona.tarjeta is PAComun.ConfiguracionRecursosXML.Dispositivo_RFID RFID)
                                     user.Access.Card.Add(RFID.CodigoRFID);
-                                else if (mPC.tarjeta is PAComun.ConfiguracionRecursosXML.Dispositivo_MiFare Mifare)
+                                else if (persona.tarjeta is PAComun.ConfiguracionRecursosXML.Dispositivo_MiFare Mifare)
                                     user.Access.Card.Add(Mifare.CodigoRFID);
                                 users.Users.Add(user);
                             }

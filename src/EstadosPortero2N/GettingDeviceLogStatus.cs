@@ -70,22 +70,22 @@ namespace Servicio_Porteros2N.EstadosPortero2N
                                 // the result.
                                 if (i + 1 < result.Count)
                                 {
-                                    var item2 = result[i + 1];
-                                    if (item2.Event == "UserAuthenticated" || item2.Event == "UserRejected")
+                                    var nextItem = result[i + 1];
+                                    if (nextItem.Event == "UserAuthenticated" || nextItem.Event == "UserRejected")
                                     {
                                         // User names are written as "ID_Name,Surname" when users
                                         // are created, so the part before the first underscore is
                                         // the person ID; for example "57_Ana,Ruiz" gives 57.
-                                        if (int.TryParse(item2.Params.Name.Split('_')[0], out int personID))
+                                        if (int.TryParse(nextItem.Params.Name.Split('_')[0], out int personID))
                                         {
                                             acceso.IDPersona = personID;
 
-                                            if (item2.Event == "UserAuthenticated")
+                                            if (nextItem.Event == "UserAuthenticated")
                                             {
                                                 acceso.IDTipoEstado = 1;
                                                 acceso.Permitido = true;
                                             }
-                                            else if (item2.Event == "UserRejected")
+                                            else if (nextItem.Event == "UserRejected")
                                             {
                                                 acceso.IDTipoEstado = 3;
                                                 acceso.Permitido = false;

@@ -37,12 +37,10 @@ namespace Servicio_Porteros2N.EstadosPortero2N
 
 		/// <summary>
 		/// This dictionary contains the flow to pass each process.
-		/// </summary>
-		private readonly Dictionary<Portero2NProcessType, List<int>> statusFlowByProcess;
-		/// <summary>
 		/// The flows pair with the ids in status: 0 idle, 3 reboot, 4 config check, 5 device log,
 		/// and so on.
 		/// </summary>
+		private readonly Dictionary<Portero2NProcessType, List<int>> statusFlowByProcess;
 		private readonly Portero2N portero;
 		private CancellationTokenSource? cts;
 		private readonly Random rand;

@@ -102,7 +102,7 @@ namespace Servicio_Porteros2N.Model
         /// </summary>
         public override bool Equals(object obj)
         {
-            bool u = true;
+            bool equal = true;
 
             if (obj is UsersCreation2NDevicePackage p)
             {
@@ -111,41 +111,41 @@ namespace Servicio_Porteros2N.Model
                 {
                     if (this.Users.Count > 0)
                     {
-                        // The loop stops at the first user that does not match, because u becomes
+                        // The loop stops at the first user that does not match, because equal becomes
                         // false.
-                        for (int i = 0; i < this.Users.Count & u; i++)
+                        for (int i = 0; i < this.Users.Count & equal; i++)
                         {
                             User user = this.Users[i];
                             // The search restarts at index 0 for every user, so duplicate names in
                             // the other package always resolve to the first one.
-                            User user2 = p.Users[0];
+                            User otherUser = p.Users[0];
 
                             int j = 1;
                             // The search stops at the first user with the same Name. If none
-                            // matches, user2 is left as the last user and User.Equals decides on
+                            // matches, otherUser is left as the last user and User.Equals decides on
                             // that one.
-                            while (user2.Name != user.Name && j < this.Users.Count)
+                            while (otherUser.Name != user.Name && j < this.Users.Count)
                             {
-                                user2 = p.Users[j];
+                                otherUser = p.Users[j];
                                 j++;
                             }
 
-                            u = user2.Equals(user);
+                            equal = otherUser.Equals(user);
                         }
                     }
 
                 }
                 else
                 {
-                    u = false;
+                    equal = false;
                 }
             }
             else
             {
-                u = false;
+                equal = false;
             }
 
-            return u;
+            return equal;
         }
 
         public override int GetHashCode()

@@ -80,7 +80,7 @@ namespace Servicio_Porteros2N.Service
             {
                 using (BDDataContext db = new BDDataContext())
                 {
-                    Dictionary<int, Portero2N> porteros2 = new Dictionary<int, Portero2N>();
+                    Dictionary<int, Portero2N> porterosNuevos = new Dictionary<int, Portero2N>();
                     foreach (REC_Recurso rec in db.REC_Recursos.Where(x => x.IDTipoRecurso == -700))
                     {
                         Portero2N portero = new Portero2N(rec, this);
@@ -90,7 +90,7 @@ namespace Servicio_Porteros2N.Service
                             portero2NOld.Stop();
                             porteros.Remove(portero.TerminalID);
                         }
-                        porteros2.Add(portero.TerminalID, portero);
+                        porterosNuevos.Add(portero.TerminalID, portero);
                         portero.Init(CurrentConfig.ComprobarUsuariosPermitidosAlInicio, CurrentConfig.DescargarEventosDispositivoAlInicio);
                     }
                     // Stop porteros quitados de la BD
@@ -100,7 +100,7 @@ namespace Servicio_Porteros2N.Service
                         porteros.Remove(portero.TerminalID);
                         ViewControl_Portero2N.DeleteTerminalByID(portero.TerminalID);
                     }
-                    porteros = porteros2;
+                    porteros = porterosNuevos;
                 }
             }
             finally
@@ -209,7 +209,7 @@ namespace Servicio_Porteros2N.Service
             minutesLeftCheckUsersAccess = CurrentConfig.ComprobarUsuariosPermitidosPeriodicamente;
             minutesLeftDownloadEvents = CurrentConfig.DescargarEventosDispositivoPeriodicamente;
             minutesLeftCheckDevices = CurrentConfig.ComprobarNuevosPorteros2NPeriodicamente;
-            minutesCheckDeviceConnection = CurrentConfig.ComprobarConexionPeriodicamente;
+            minutesLeftCheckDeviceConnection = CurrentConfig.ComprobarConexionPeriodicamente;
 
             porteros = new Dictionary<int, Portero2N>();
 
@@ -272,7 +272,7 @@ namespace Servicio_Porteros2N.Service
         private int minutesLeftCheckUsersAccess;
         private int minutesLeftDownloadEvents;
         private int minutesLeftCheckDevices;
-        private int minutesCheckDeviceConnection;
+        private int minutesLeftCheckDeviceConnection;
 
         protected override void OnProcesarEvento(PGEvento evento)
         {
@@ -371,9 +371,9 @@ namespace Servicio_Porteros2N.Service
                         CheckForNewDevices();
                         minutesLeftCheckDevices = CurrentConfig.ComprobarNuevosPorteros2NPeriodicamente;
                     }
-                    if (--minutesCheckDeviceConnection <= 0)
+                    if (--minutesLeftCheckDeviceConnection <= 0)
                     {
-                        minutesCheckDeviceConnection = CurrentConfig.ComprobarConexionPeriodicamente;
+                        minutesLeftCheckDeviceConnection = CurrentConfig.ComprobarConexionPeriodicamente;
                         foreach (Portero2N portero in porteros.Values)
                         {
                             portero.CheckConnection();

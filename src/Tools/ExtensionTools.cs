@@ -33,10 +33,10 @@ namespace Servicio_Porteros2N.Tools {
       }
       // The view is measured after trimming and before adding. The grid scrolls on only when the
       // last row was in view, so a user reading older rows is not moved.
-      int firstDisplayedCount = lista.FirstDisplayedScrollingRowIndex;
+      int firstDisplayedRow = lista.FirstDisplayedScrollingRowIndex;
       int displayedCount = lista.DisplayedRowCount(true);
       int lastRowIndex = lista.RowCount - 1;
-      int lastDisplayedRow = firstDisplayedCount + displayedCount - 1;
+      int lastDisplayedRow = firstDisplayedRow + displayedCount - 1;
       int lastRow = lista.Rows.Add();
       DataGridViewRow row = lista.Rows[lastRow];
       row.Cells[0].Value = idElemento;
@@ -58,7 +58,7 @@ namespace Servicio_Porteros2N.Tools {
         }
       }
       if(lastDisplayedRow == lastRowIndex) {
-        lista.FirstDisplayedScrollingRowIndex = firstDisplayedCount + 1;
+        lista.FirstDisplayedScrollingRowIndex = firstDisplayedRow + 1;
       }
     }
 

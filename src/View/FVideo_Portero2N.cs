@@ -23,7 +23,7 @@ namespace Servicio_Porteros2N.View {
 
     private ComponentFactory.Krypton.Toolkit.KryptonButton BtnColgar;
     private ComponentFactory.Krypton.Toolkit.KryptonLabel LabelMAC;
-    private ComponentFactory.Krypton.Toolkit.KryptonLabel LabelNombre;
+    private ComponentFactory.Krypton.Toolkit.KryptonLabel LabelDireccionIP;
     private ComponentFactory.Krypton.Toolkit.KryptonButton BtnAbrir;
 
     /// <summary>
@@ -46,7 +46,7 @@ namespace Servicio_Porteros2N.View {
         BtnAbrir.Visible = true;
         this.Text = this.portero2N.IPAddress;
 
-        this.LabelNombre.Text = ("Direccion IP: " + this.portero2N.IPAddress);
+        this.LabelDireccionIP.Text = ("Direccion IP: " + this.portero2N.IPAddress);
         this.LabelMAC.Text = ("Direccion MAC: " + this.portero2N.MACAddress);
 
         // A 1 ms network cache keeps the intercom video close to live. Options passed to Play
@@ -123,7 +123,7 @@ namespace Servicio_Porteros2N.View {
       this.BtnAbrir = new ComponentFactory.Krypton.Toolkit.KryptonButton();
       this.panel2 = new Panel();
       this.LabelMAC = new ComponentFactory.Krypton.Toolkit.KryptonLabel();
-      this.LabelNombre = new ComponentFactory.Krypton.Toolkit.KryptonLabel();
+      this.LabelDireccionIP = new ComponentFactory.Krypton.Toolkit.KryptonLabel();
       this.panel1.SuspendLayout();
       this.panel2.SuspendLayout();
       this.SuspendLayout();
@@ -155,7 +155,7 @@ namespace Servicio_Porteros2N.View {
       // 
       this.panel2.BackColor = SystemColors.GradientActiveCaption;
       this.panel2.Controls.Add(this.LabelMAC);
-      this.panel2.Controls.Add(this.LabelNombre);
+      this.panel2.Controls.Add(this.LabelDireccionIP);
       resources.ApplyResources(this.panel2, "panel2");
       this.panel2.Name = "panel2";
       // 
@@ -167,9 +167,9 @@ namespace Servicio_Porteros2N.View {
       // 
       // LabelNombre
       // 
-      resources.ApplyResources(this.LabelNombre, "LabelNombre");
-      this.LabelNombre.Name = "LabelNombre";
-      this.LabelNombre.Values.Text = resources.GetString("LabelNombre.Values.Text");
+      resources.ApplyResources(this.LabelDireccionIP, "LabelNombre");
+      this.LabelDireccionIP.Name = "LabelNombre";
+      this.LabelDireccionIP.Values.Text = resources.GetString("LabelNombre.Values.Text");
       // 
       // FVideo_Portero2N
       // 
