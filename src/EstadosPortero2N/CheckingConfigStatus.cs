@@ -58,7 +58,6 @@ namespace Servicio_Porteros2N.EstadosPortero2N
 
 				// AUTOMATION: Notify the service with an HTTP request when a key is pressed.
 				string KeyPressed = $"{{\"title\":\"test\",\"source\":[{{\"id\":\"node2\",\"model\":\"keypressed\",\"in\":{{\"ikey\":\"%1\",\"tones\":true}},\"pos\":[164,288]}},{{\"id\":\"node1\",\"model\":\"sendhttprequest\",\"in\":{{\"event\":{{\"id\":\"node2\",\"pin\":\"event\"}},\"uri\":\"{portero2N.GetServiceAutomationURL()}\",\"user\":\"\",\"pass\":\"\",\"method\":\"POST\",\"type\":\"text/plain\",\"text\":{{\"id\":\"node4\",\"pin\":\"out\"}}}},\"pos\":[867,257]}},{{\"id\":\"node4\",\"model\":\"formatter\",\"in\":{{\"fmt\":\"{{2}}\\\"card\\\" : \\\"{{1}}\\\", \\\"terminalID\\\":\\\"{{4}}\\\"{{3}} \",\"par1\":{{\"id\":\"node2\",\"pin\":\"okey\"}},\"par2\":\"{{\",\"par3\":\"}}\",\"par4\":\"{portero2N.TerminalID}\",\"par5\":\"\"}},\"pos\":[526,593]}}]}}";
-				XElement automation = doc.XPathSelectElement("DeviceDatabase/Automation/Door/Switch");
 				XElement automationSource = doc.XPathSelectElement("DeviceDatabase/Automation/Group[@At=0]/Source");
 				// The automation source is compared as an exact string, so any change to the
 				// service URL or TerminalID makes the device look out of date and triggers a

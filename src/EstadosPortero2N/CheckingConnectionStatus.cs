@@ -26,7 +26,7 @@ namespace Servicio_Porteros2N.EstadosPortero2N
                     token.ThrowIfCancellationRequested();
                     // A reply from the system info endpoint is what confirms a device is at this
                     // address; a ping reply alone is not enough.
-                    var result = await portero2N.GetSystemInfo().ConfigureAwait(false);
+                    await portero2N.GetSystemInfo().ConfigureAwait(false);
                     portero2N.LogStatusData(FLogPortero2N.TipoMensaje.Informacion, 19087651, Resource.EstablishedConnection);
                     return true;
                 }

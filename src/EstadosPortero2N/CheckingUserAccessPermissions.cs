@@ -139,12 +139,12 @@ namespace Servicio_Porteros2N.EstadosPortero2N
 
                 return false;
             }
-            catch (TaskCanceledException te)
+            catch (TaskCanceledException)
             {
                 portero2N.LogStatusData(FLogPortero2N.TipoMensaje.Informacion, 142047048, Resource.UserAccessChangedError);
                 return false;
             }
-            catch (HttpRequestException hre)
+            catch (HttpRequestException)
             {
                 CurrentStatusDescription = Resource.UserAccessChangedError;
                 portero2N?.OnModify();

@@ -33,7 +33,7 @@ namespace Servicio_Porteros2N.EstadosPortero2N
                 {
                     // Only the success of the call matters here; the configuration it returns is
                     // not used.
-                    var result = await this.portero2N.GetSystemConfig();
+                    await this.portero2N.GetSystemConfig();
 
                     portero2N.LogStatusData(FLogPortero2N.TipoMensaje.Informacion, 157290514u, Resource.CredencialesOK);
                     return true;

@@ -24,8 +24,7 @@ namespace Servicio_Porteros2N.Tools {
     /// <param name="idMensaje">El identificador único de mensaje.</param>
     /// <param name="texto">El texto a mostrar.</param>
     public static void AddMessage(this KryptonDataGridView lista, TipoMensaje tipo, string idElemento, uint idMensaje, string texto, int maxMessageRows = 500) {
-      DateTime dt = DateTime.Now;
-      string time = dt.ToString("HH:mm:ss.fff");
+      string time = DateTime.Now.ToString("HH:mm:ss.fff");
       // Oldest rows go first so the grid holds at most maxMessageRows after the add. With the
       // default 500 and 500 rows, one is removed and the new row makes 500 again.
       while(maxMessageRows <= lista.Rows.Count) {

@@ -69,7 +69,7 @@ namespace Servicio_Porteros2N.View
             }
             else
             {
-                Servicio_Porteros2N.Tools.ExtensionTools.AddMessage(this.ListaMensajes, tipo, direccionIP, idMensaje, texto, this.MaxMessageCount);
+                this.ListaMensajes.AddMessage(tipo, direccionIP, idMensaje, texto, this.MaxMessageCount);
             }
         }
 
