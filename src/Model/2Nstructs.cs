@@ -111,8 +111,8 @@ namespace Servicio_Porteros2N.Model
                 {
                     if (this.Users.Count > 0)
                     {
-                        // The loop stops at the first user that does not match, because equal becomes
-                        // false.
+                        // The loop stops at the first user that does not match, because equal
+                        // becomes false.
                         for (int i = 0; i < this.Users.Count & equal; i++)
                         {
                             User user = this.Users[i];
@@ -122,8 +122,8 @@ namespace Servicio_Porteros2N.Model
 
                             int j = 1;
                             // The search stops at the first user with the same Name. If none
-                            // matches, otherUser is left as the last user and User.Equals decides on
-                            // that one.
+                            // matches, otherUser is left as the last user and User.Equals decides
+                            // on that one.
                             while (otherUser.Name != user.Name && j < this.Users.Count)
                             {
                                 otherUser = p.Users[j];
